@@ -1,0 +1,8 @@
+#pragma warning disable 1591
+
+namespace GarviTia {
+	public partial class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant {
+		public Resource () { }
+	}
+}
+#pragma warning restore 1591
