@@ -355,6 +355,7 @@ namespace BraroVan
 
                     e.Handled = true;
                 }
+                else e.Handled = false;
             };
             vh.ItemView.KeyPress += vh.KeyHandler;
 

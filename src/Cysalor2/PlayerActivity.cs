@@ -24,7 +24,7 @@ using Com.Google.Android.Exoplayer2.Extractor;
 
 namespace BraroVan
 {
-    [Activity(Label = "Newvision 4K", Theme = "@style/Theme.AppCompat.NoActionBar", ScreenOrientation = Android.Content.PM.ScreenOrientation.SensorLandscape)]
+    [Activity(Label = "Newvision 4K", Theme = "@style/Theme.AppCompat.NoActionBar", ScreenOrientation = Android.Content.PM.ScreenOrientation.SensorLandscape, SupportsPictureInPicture = true)]
     public class PlayerActivity : Activity
     {
         PlayerView playerView;

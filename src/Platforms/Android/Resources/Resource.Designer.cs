@@ -1,6 +1,6 @@
 #pragma warning disable 1591
 
-namespace GarviTia {
+namespace BraroVan {
 	public partial class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant {
 		public Resource () { }
 	}
