@@ -34,12 +34,10 @@ namespace AndroidX.RecyclerView.Widget
             while (holders.Count > adapter.ItemCount) Drop();
             for (int position = 0; position < adapter.ItemCount; position++)
             {
-                if (position == holders.Count)
-                {
-                    holders.Add(adapter.OnCreateViewHolder(this, 0));
-                    AddView(holders[position].ItemView);
-                }
+                bool created = position == holders.Count;
+                if (created) holders.Add(adapter.OnCreateViewHolder(this, 0));
                 adapter.OnBindViewHolder(holders[position], position);
+                if (created) AddView(holders[position].ItemView);
             }
         }
 

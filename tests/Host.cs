@@ -30,6 +30,9 @@ namespace BraroVan.Tests
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             HttpClient.DefaultProxy = new WebProxy("http://" + silent.LocalEndpoint, BypassOnLocal: true);
+            // Each channel row fetches its logo on a pool thread that waits for the answer; without more
+            // threads at hand, the player and the test server wait behind them.
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         public static T Start<T>(string url = null) where T : Activity

@@ -18,13 +18,13 @@ namespace BraroVan.Tests
         RecyclerView groups, channels;
         SimpleExoPlayer player;
 
-        // PlayerActivity as LoginActivity opens it, with the served playlist loaded
+        // PlayerActivity as LoginActivity opens it, with the served playlist loaded (News has two channels)
         void Open()
         {
             activity = Start<PlayerActivity>(Server.Playlist);
             (groups, channels) = (Find<RecyclerView>(activity)[0], Find<RecyclerView>(activity)[1]);
             player = Find<PlayerView>(activity)[0].Player;
-            Until(() => channels.ChildCount > 0);
+            Until(() => channels.ChildCount == 2);
         }
 
         View Overlay => ((ViewGroup)activity.Window.DecorView.GetChildAt(0)).GetChildAt(1);
@@ -110,7 +110,6 @@ namespace BraroVan.Tests
             Assert.Equal("Added to favorites", Toast.Shown.Last());
 
             Open();
-            groups.GetChildAt(1).PerformClick();
             Find<Button>(activity).Single(b => b.Text == "★").PerformClick();
             Assert.Equal(new[] { "News Two" }, Rows(channels));
         }
