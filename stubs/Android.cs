@@ -253,8 +253,10 @@ namespace Android.OS
         public static Looper MainLooper { get; } = new Looper();
     }
 
-    public class Handler(Looper looper)
+    public class Handler
     {
+        public Handler(Looper looper) { }
+
         public bool PostDelayed(Action action, long delayMillis)
         {
             Task.Delay(TimeSpan.FromMilliseconds(delayMillis)).ContinueWith(_ => action());
@@ -265,7 +267,10 @@ namespace Android.OS
 
 namespace Android.Util
 {
-    public class Rational(int numerator, int denominator) { }
+    public class Rational
+    {
+        public Rational(int numerator, int denominator) { }
+    }
 
     public enum ComplexUnitType { Sp = 2 }
 
@@ -432,7 +437,7 @@ namespace Android.Views
         internal bool DispatchKey(KeyEvent e)
         {
             if (keyListener != null && keyListener.OnKey(this, e.KeyCode, e)) return true;
-            var args = new KeyEventArgs(KeyPress != null, e.KeyCode, e);
+            var args = new KeyEventArgs(KeyPress != null, e.KeyCode);
             KeyPress?.Invoke(this, args);
             return args.Handled;
         }
@@ -468,11 +473,10 @@ namespace Android.Views
             public bool HasFocus => hasFocus;
         }
 
-        public class KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e) : EventArgs
+        public class KeyEventArgs(bool handled, Keycode keyCode) : EventArgs
         {
             public bool Handled { get; set; } = handled;
             public Keycode KeyCode => keyCode;
-            public KeyEvent Event => e;
         }
 
         public class LongClickEventArgs(bool handled) : EventArgs

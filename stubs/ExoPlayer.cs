@@ -81,8 +81,10 @@ namespace Com.Google.Android.Exoplayer2
             PlaybackStateChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        public class Builder(Context context)
+        public class Builder
         {
+            public Builder(Context context) { }
+
             public Builder SetLoadControl(DefaultLoadControl loadControl) => this;
             public SimpleExoPlayer Build() => new SimpleExoPlayer();
         }
