@@ -56,7 +56,10 @@ namespace AndroidX.RecyclerView.Widget
             public abstract void OnBindViewHolder(ViewHolder holder, int position);
 
             public void NotifyDataSetChanged() => view?.BindAll();
-            public void NotifyItemChanged(int position) => view?.adapter.OnBindViewHolder(view.holders[position], position);
+            public void NotifyItemChanged(int position)
+            {
+                if (view != null) OnBindViewHolder(view.holders[position], position);
+            }
         }
 
         public class ViewHolder(View itemView)
