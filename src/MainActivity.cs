@@ -104,6 +104,7 @@ namespace BraroVan
             var ch = items[position];
 
             vh.Text.Text = ch.Name;
+            vh.Logo.Tag = ch.LogoUrl;
 
             if (!string.IsNullOrEmpty(ch.LogoUrl))
                 LoadImageAsync(ch.LogoUrl, vh.Logo);
@@ -159,7 +160,7 @@ namespace BraroVan
 
             vh.KeyHandler = (s, e) =>
             {
-                if (e.KeyCode == Keycode.DpadCenter || e.KeyCode == Keycode.Enter)
+                if ((e.KeyCode == Keycode.DpadCenter || e.KeyCode == Keycode.Enter) && e.Event.Action == KeyEventActions.Down)
                 {
                     long now = Java.Lang.JavaSystem.CurrentTimeMillis();
                     if ((now - vh.LastClickTime) < 300)
@@ -218,13 +219,13 @@ namespace BraroVan
                         var data = client.DownloadData(url);
                         var bitmap = BitmapFactory.DecodeByteArray(data, 0, data.Length);
 
-                        imageView.Post(() => imageView.SetImageBitmap(bitmap));
+                        imageView.Post(() => { if (imageView.Tag?.ToString() == url) imageView.SetImageBitmap(bitmap); });
                     }
                 });
             }
             catch
             {
-                imageView.Post(() => imageView.SetImageResource(Android.Resource.Color.Transparent));
+                imageView.Post(() => { if (imageView.Tag?.ToString() == url) imageView.SetImageResource(Android.Resource.Color.Transparent); });
             }
         }
 
@@ -342,7 +343,7 @@ namespace BraroVan
 
             vh.KeyHandler = (s, e) =>
             {
-                if (e.KeyCode == Keycode.DpadCenter || e.KeyCode == Keycode.Enter)
+                if ((e.KeyCode == Keycode.DpadCenter || e.KeyCode == Keycode.Enter) && e.Event.Action == KeyEventActions.Down)
                 {
                     int old = previousSelectedPosition;
                     CurrentGroup = grp;

@@ -33,7 +33,13 @@ namespace Android.Media { }
 
 namespace Java.Lang
 {
-    public class Object { }
+    public class Object
+    {
+        string text;
+
+        public static implicit operator Object(string text) => text == null ? null : new Object { text = text };
+        public override string ToString() => text ?? base.ToString();
+    }
 
     public static class JavaSystem
     {
@@ -392,6 +398,7 @@ namespace Android.Views
         IOnKeyListener keyListener;
 
         public Context Context => context;
+        public Java.Lang.Object Tag { get; set; }
         public bool Focusable { get; set; }
         public bool FocusableInTouchMode { get; set; }
         public bool Clickable { get; set; }
@@ -437,7 +444,7 @@ namespace Android.Views
         internal bool DispatchKey(KeyEvent e)
         {
             if (keyListener != null && keyListener.OnKey(this, e.KeyCode, e)) return true;
-            var args = new KeyEventArgs(KeyPress != null, e.KeyCode);
+            var args = new KeyEventArgs(KeyPress != null, e);
             KeyPress?.Invoke(this, args);
             return args.Handled;
         }
@@ -473,10 +480,11 @@ namespace Android.Views
             public bool HasFocus => hasFocus;
         }
 
-        public class KeyEventArgs(bool handled, Keycode keyCode) : EventArgs
+        public class KeyEventArgs(bool handled, KeyEvent e) : EventArgs
         {
             public bool Handled { get; set; } = handled;
-            public Keycode KeyCode => keyCode;
+            public Keycode KeyCode => e.KeyCode;
+            public KeyEvent Event => e;
         }
 
         public class LongClickEventArgs(bool handled) : EventArgs
@@ -581,7 +589,7 @@ namespace Android.Widget
         public int ImageResource { get; private set; }   // HOST
         public Bitmap Bitmap { get; private set; }       // HOST
 
-        public void SetImageResource(int resId) => ImageResource = resId;
+        public void SetImageResource(int resId) => (ImageResource, Bitmap) = (resId, null);
         public void SetImageBitmap(Bitmap bm) => Bitmap = bm;
         public void SetScaleType(ScaleType scaleType) { }
 

@@ -108,11 +108,16 @@ namespace BraroVan.Tests
                 while (true)
                 {
                     var context = listener.GetContext();
-                    var found = files.TryGetValue(context.Request.Url.AbsolutePath, out var body);
-                    context.Response.StatusCode = found ? 200 : 404;
-                    var bytes = Encoding.UTF8.GetBytes(body ?? "");
-                    context.Response.OutputStream.Write(bytes);
-                    context.Response.Close();
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        // The logo comes late, as over a network, so its row can be bound again meanwhile
+                        if (context.Request.Url.AbsolutePath == "/logo.png") Thread.Sleep(300);
+                        var found = files.TryGetValue(context.Request.Url.AbsolutePath, out var body);
+                        context.Response.StatusCode = found ? 200 : 404;
+                        var bytes = Encoding.UTF8.GetBytes(body ?? "");
+                        context.Response.OutputStream.Write(bytes);
+                        context.Response.Close();
+                    });
                 }
             }) { IsBackground = true }.Start();
             return root;

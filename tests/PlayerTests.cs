@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
@@ -86,6 +87,15 @@ namespace BraroVan.Tests
         {
             Open();
 
+            // One OK plays the channel; its key-up, still on the row (as where the group row is off screen), opens nothing
+            var row = channels.GetChildAt(0);
+            row.RequestFocus();
+            activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.DpadCenter));
+            row.RequestFocus();
+            activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Up, Keycode.DpadCenter));
+            Assert.Equal(Server.Root + "news1", player.CurrentMediaItem.Uri.ToString());
+            Assert.Equal(1f, Overlay.Alpha);
+
             Play(0);
             Play(0);
             Assert.Equal(0f, Overlay.Alpha);
@@ -126,6 +136,17 @@ namespace BraroVan.Tests
             search.Text = "sport";
             Assert.Equal(new[] { "Sport" }, Rows(groups));
             Assert.Equal(new[] { "Sport One" }, Rows(channels));
+            // The row showed News One, whose logo was still on its way; it stays without one
+            var logo = Views(channels.GetChildAt(0)).OfType<ImageView>().Single();
+            Thread.Sleep(1000);
+            Assert.Null(logo.Bitmap);
+
+            // One OK on a match plays it and keeps the matches listed
+            search.Text = "one";
+            channels.GetChildAt(1).RequestFocus();
+            Key(activity, Keycode.DpadCenter);
+            Assert.Equal(Server.Root + "sport1", player.CurrentMediaItem.Uri.ToString());
+            Assert.Equal(new[] { "News One", "Sport One" }, Rows(channels));
 
             search.Text = "";
             Assert.Equal(new[] { "Sport One" }, Rows(channels));
