@@ -102,7 +102,7 @@ namespace BraroVan
         public override bool OnKeyDown(Keycode keyCode, KeyEvent e)
         {
             // Volume ou média → laisser Android gérer
-            if (keyCode == Keycode.VolumeUp || keyCode == Keycode.VolumeDown || (int)keyCode == 164 /* MUTE */)
+            if (keyCode == Keycode.VolumeUp || keyCode == Keycode.VolumeDown || keyCode == Keycode.VolumeMute)
             {
                 return base.OnKeyDown(keyCode, e);
             }

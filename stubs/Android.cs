@@ -343,7 +343,7 @@ namespace Android.Views.InputMethods
 
 namespace Android.Views
 {
-    public enum Keycode { Back = 4, DpadCenter = 23, VolumeUp = 24, VolumeDown = 25, Enter = 66 }
+    public enum Keycode { Back = 4, DpadCenter = 23, VolumeUp = 24, VolumeDown = 25, Enter = 66, VolumeMute = 164 }
 
     public enum KeyEventActions { Down = 0, Up = 1 }
 
