@@ -323,8 +323,8 @@ namespace BraroVan
                 {
                     name = line.Split(',').Last();
 
-                    group = System.Text.RegularExpressions.Regex.Match(line, @"group-title=""(.*?)""").Groups[1].Value;
-                    logo = System.Text.RegularExpressions.Regex.Match(line, @"tvg-logo=""(.*?)""").Groups[1].Value;
+                    group = Regex.Match(line, @"group-title=""(.*?)""").Groups[1].Value;
+                    logo = Regex.Match(line, @"tvg-logo=""(.*?)""").Groups[1].Value;
                 }
                 else if (line.StartsWith("http"))
                 {
